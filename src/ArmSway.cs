@@ -1,0 +1,61 @@
+using UnityEngine;
+
+public class ArmSway : MonoBehaviour
+{
+    [Header("Position")]
+    public float pos_Amount;
+
+    public float pos_MaxAmount;
+
+    public float pos_SmoothAmount;
+
+    [Header("Rotation")]
+    public float rot_Amount;
+
+    public float rot_MaxAmount;
+
+    public float rot_SmoothAmount;
+
+    [Header("References")]
+    public PlayerController controller;
+
+    private Vector3 initialPosition;
+
+    private Quaternion initialRotation;
+
+    private Vector2 cameraInput
+    {
+        get
+        {
+            if (controller.state != PlayerController.State.Moving)
+            {
+                return Vector2.zero;
+            }
+            return controller.cameraInput;
+        }
+    }
+
+    private void Start()
+    {
+        initialPosition = transform.localPosition;
+        initialRotation = transform.localRotation;
+    }
+
+    private void Update()
+    {
+        PositionUpdate();
+        RotationUpdate();
+    }
+
+    private void PositionUpdate()
+    {
+        Vector3 vector = new Vector3(Mathf.Clamp(-cameraInput.x, 0f - pos_MaxAmount, pos_MaxAmount), Mathf.Clamp(-cameraInput.y, 0f - pos_MaxAmount, pos_MaxAmount)) * pos_Amount;
+        transform.localPosition = Vector3.Lerp(transform.localPosition, vector + initialPosition, Time.deltaTime * pos_SmoothAmount);
+    }
+
+    private void RotationUpdate()
+    {
+        Quaternion quaternion = Quaternion.Euler(new Vector3(Mathf.Clamp(cameraInput.y, 0f - rot_MaxAmount, rot_MaxAmount), Mathf.Clamp(-cameraInput.x, 0f - rot_MaxAmount, rot_MaxAmount)) * rot_Amount);
+        transform.localRotation = Quaternion.Lerp(transform.localRotation, quaternion * initialRotation, Time.deltaTime * rot_SmoothAmount);
+    }
+}

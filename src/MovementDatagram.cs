@@ -1,0 +1,12 @@
+public class MovementDatagram
+{
+    public static void Pack(NetworkObject networkObject, NetworkWriter writer)
+    {
+        writer.Write(networkObject.transform.position);
+    }
+
+    public static void Unpack(NetworkObject networkObject, NetworkReader reader)
+    {
+        reader.ReadVector3();
+    }
+}

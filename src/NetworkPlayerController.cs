@@ -1,0 +1,71 @@
+using UnityEngine;
+
+public class NetworkPlayerController : NetworkObject
+{
+    private Vector3 lastPos;
+
+    private Vector3 velocity;
+
+    private Vector3 targetPosition;
+
+    private Vector3 targetDirection;
+
+    private Quaternion targetRotation;
+
+    public float followSpeed;
+
+    public float rotationSpeed;
+
+    [Header("Animation")]
+    [SerializeField]
+    private Animator animator;
+
+    [SerializeField]
+    private Transform headBone;
+
+    [SerializeField]
+    private IKHandler ikHandler;
+
+    private Vector3 lookAt;
+
+    public Player player { get; private set; }
+
+    private void Update()
+    {
+        float num = Time.deltaTime * followSpeed * Mathf.Clamp(Vector3.Distance(base.transform.position, targetPosition), 1f, float.PositiveInfinity);
+        base.transform.position = Vector3.MoveTowards(base.transform.position, targetPosition, num);
+        float num2 = Time.deltaTime * rotationSpeed * Mathf.Clamp(Quaternion.Angle(base.transform.rotation, targetRotation), 1f, 180f);
+        if (targetDirection != Vector3.zero)
+        {
+            lookAt = Vector3.MoveTowards(lookAt, headBone.position + targetDirection, num2 / 2f);
+            ikHandler.SetLookAt(lookAt);
+        }
+        base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, targetRotation, num2);
+        velocity = base.transform.position - lastPos;
+        lastPos = base.transform.position;
+        float num3 = velocity.magnitude * 0.5f * 1000f;
+        animator.SetFloat("Vertical", Vector3.Dot(velocity, base.transform.forward) * num3, 0.05f, Time.deltaTime);
+        animator.SetFloat("Horizontal", Vector3.Dot(velocity, base.transform.right) * num3, 0.05f, Time.deltaTime);
+    }
+
+    public void SetPositionRotation(Vector3 position, Vector3 lookRotation)
+    {
+        targetPosition = position;
+        if (lookRotation != targetDirection && !(lookRotation == Vector3.zero))
+        {
+            targetDirection = lookRotation;
+            targetRotation = Quaternion.Euler(new Vector3(0f, Quaternion.LookRotation(lookRotation).eulerAngles.y, 0f));
+        }
+    }
+
+    public void SetPlayer(Player player)
+    {
+        this.player = player;
+        id = player.id;
+    }
+
+    public void Destroy()
+    {
+        Object.Destroy(base.gameObject);
+    }
+}
