@@ -150,6 +150,10 @@ public class Client
                             }
                             networkReader.ReadDatagram_Movement(player.networkPlayerController);
                         }
+                        else
+                        {
+                            return; // our own movement, passed back by the server
+                        }
                         break;
                     }
             }

@@ -32,6 +32,7 @@ public class ClientConnection {
                     Byte[] data = new Byte[1024];
                     Debug.Log("Waiting to recieve message from " + player.name);
                     int dataLength = tcpSocket.Receive(data);
+                    if(dataLength == 0) break; // the player closed the connection
                     Debug.Log("Recieved message from: " + player.name);
 
                     NetworkManager.AddJob(() => {

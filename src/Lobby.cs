@@ -106,7 +106,7 @@ public class Lobby : MonoBehaviour
 		for (int i = 0; i < entries.Count; i++)
 		{
 			string[] properties = entries[i].Split(new string[] { "<:>" }, StringSplitOptions.RemoveEmptyEntries);
-			Instantiate(lobbyEntryPrefab, lobbyContent).Init(properties[0], new Connection(IPAddress.Parse(properties[1]), IPAddress.Parse(properties[2]), int.Parse(properties[3])), properties.Length >= 5 ? int.Parse(properties[4]) : 1);
+			Instantiate(lobbyEntryPrefab, lobbyContent).Init(properties[0], new Connection(IPAddress.Parse(properties[1]), IPAddress.Parse(properties[2]), int.Parse(properties[3])), properties.Length >= 5 ? int.Parse(properties[4]) + 1 : 1);
 
 			yield return null;
 		}
@@ -188,10 +188,7 @@ public class Lobby : MonoBehaviour
 
 		Debug.Log(gotSent ? "[Published Player]" : "[Player publish failed]");
 
-		if (gotSent)
-		{
-			hasEntered(gotSent);
-		}
+		hasEntered(gotSent);
 	}
 
 	public static void LeaveRoom()

@@ -7,6 +7,6 @@ public class MovementDatagram
 
     public static void Unpack(NetworkObject networkObject, NetworkReader reader)
     {
-        reader.ReadVector3();
+        networkObject.SetPosition(reader.ReadVector3());
     }
 }

@@ -91,7 +91,7 @@ public class NetworkManager : MonoBehaviour {
 
                 //wait for response - otherwise the connection is not considered established
                 Byte[] data = new Byte[1024];
-                handler.Receive(data);
+                Array.Resize(ref data, handler.Receive(data));
                 Debug.Log("[ListenThread] Got a message");
 
                 //send data to main thread so that the socket can be saved, even though this thread is closed afterwards
@@ -118,7 +118,7 @@ public class NetworkManager : MonoBehaviour {
                 tcpSocket.Send(connectionMessage);
                 Debug.Log("[SendThread] Sent message to connect: " + remoteEndPoint);
                 Byte[] data = new Byte[1024];
-                tcpSocket.Receive(data);
+                Array.Resize(ref data, tcpSocket.Receive(data));
                 Debug.Log("[SendThread] Got a message");
                 AddJob(() => returnValues.Invoke(tcpSocket, data));
             }

@@ -131,6 +131,7 @@ public class NetworkTest : MonoBehaviour
                     Debug.Log("[TCP] Accepted");
                     byte[] array = new byte[1024];
                     socket.Receive(array);
+                    ReadMessage(array);
                     Debug.Log("[TCP] Message from: " + socket.RemoteEndPoint);
                 }
             }
@@ -153,7 +154,7 @@ public class NetworkTest : MonoBehaviour
             while (isConnected)
             {
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                udpSocket.Receive(ref remoteEP);
+                ReadMessage(udpSocket.Receive(ref remoteEP));
                 Debug.Log("[UDP] + Message from: " + remoteEP);
             }
         });
@@ -189,8 +190,8 @@ public class NetworkTest : MonoBehaviour
         byte[] array = networkWriter.AsArray();
         if (array.Length > 1)
         {
-            tcpSocket.Send(array);
-            udpSocket.Send(array, array.Length, new IPEndPoint(IPAddress.Parse(ipInput.text), int.Parse(portInput.text)));
+            (tcpClient = new TcpClient(ipInput.text, int.Parse(portInput.text))).GetStream().Write(array, 0, array.Length);
+            (udpSocket ?? new UdpClient()).Send(array, array.Length, new IPEndPoint(IPAddress.Parse(ipInput.text), int.Parse(portInput.text)));
         }
     }
 

@@ -107,13 +107,13 @@ public class Server {
     public void ReadUDPMessage(Byte[] data, EndPoint sender) {
         NetworkReader reader = new NetworkReader(data, data.Length);
         while(reader.Length > 0) {
+            reader.DequeueReadBuffer(); //start new buffer
             int messageType = reader.ReadInt32();
             switch((MessageType)messageType) {
                 case MessageType.ClientDisconnection:
                     Debug.Log("[Undefined message]");
                     break;
                 case MessageType.PositionRotationUpdate:
-                    reader.DequeueReadBuffer(); //start new buffer
                     reader.ReadInt32();
                     reader.ReadDatagram_Movement(Clients[sender].player.networkPlayerController);
 

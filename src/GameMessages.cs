@@ -1,0 +1,4 @@
+public enum GameMessages
+{
+	GameStart = 2
+}

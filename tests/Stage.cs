@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Runs the game on the stand-in engine inside the test, with the example's scenes and a lobby stand-in
+// that the game reaches through http_proxy, as the README's start does.
+public static class Stage
+{
+	static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+	public static readonly int LobbyPort = StartLobby();
+
+	static Stage()
+	{
+		Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + LobbyPort);
+		Scenes.Register();
+	}
+
+	public static int StartLobby()
+	{
+		string root = AppDomain.CurrentDomain.BaseDirectory;
+		while (!File.Exists(Path.Combine(root, "Game.sln")))
+		{
+			root = Path.GetDirectoryName(root);
+		}
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(root, "stubs", "LobbyServer", "bin", Configuration, "net10.0", "LobbyServer.dll")}\" {port}")
+		{
+			UseShellExecute = false,
+			RedirectStandardOutput = true
+		});
+		AppDomain.CurrentDomain.ProcessExit += (sender, e) => process.Kill();
+		process.StandardOutput.ReadLine();
+		new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+		return port;
+	}
+
+	public static void Until(Func<bool> condition, double seconds = 10)
+	{
+		Stopwatch clock = Stopwatch.StartNew();
+		while (!condition())
+		{
+			Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+			Engine.Frame();
+			Thread.Sleep(1);
+		}
+	}
+
+	public static void Frames(int count)
+	{
+		for (int i = 0; i < count; i++)
+		{
+			Engine.Frame();
+		}
+	}
+
+	public static T Find<T>() where T : class => Engine.Objects(true).Select(g => g.GetComponent<T>()).FirstOrDefault(c => c != null);
+
+	public static void Open(string scene)
+	{
+		NetworkManager.CloseConnections();
+		Engine.Reset();
+		SceneManager.LoadSceneAsync(scene);
+		Frames(2);
+	}
+
+	public static void OpenMainMenu()
+	{
+		Open("MainMenu_1");
+		Until(() => NetworkManager.MyIP != null);
+	}
+
+	// What the game logs while the action runs.
+	public static string Log(Action action)
+	{
+		TextWriter console = Console.Out;
+		var log = new StringWriter();
+		Console.SetOut(log);
+		try
+		{
+			action();
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		return log.ToString();
+	}
+}
+
+// One game window: a process of the example, driven by typed actions as a user would.
+public sealed class Window : IDisposable
+{
+	readonly Process process;
+	readonly StringBuilder output = new StringBuilder();
+	int read;
+
+	public Window(int lobbyPort, string scene = "")
+	{
+		var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe") + " " + scene)
+		{
+			UseShellExecute = false,
+			RedirectStandardInput = true,
+			RedirectStandardOutput = true
+		};
+		start.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + lobbyPort;
+		process = Process.Start(start);
+		process.OutputDataReceived += (sender, e) =>
+		{
+			lock (output)
+			{
+				output.AppendLine(e.Data);
+			}
+		};
+		process.BeginOutputReadLine();
+		Expect("[Engine] Loaded scene");
+	}
+
+	public void Say(params string[] actions)
+	{
+		foreach (string action in actions)
+		{
+			process.StandardInput.WriteLine(action);
+		}
+		process.StandardInput.Flush();
+	}
+
+	// Waits until the window prints the text after what was already expected, and returns what came before it.
+	public string Expect(string text, double seconds = 20)
+	{
+		Stopwatch clock = Stopwatch.StartNew();
+		while (true)
+		{
+			lock (output)
+			{
+				string all = output.ToString();
+				int at = all.IndexOf(text, read, StringComparison.Ordinal);
+				if (at >= 0)
+				{
+					string before = all.Substring(read, at - read);
+					read = at + text.Length;
+					return before;
+				}
+				if (clock.Elapsed.TotalSeconds > seconds)
+				{
+					throw new Xunit.Sdk.XunitException("Expected \"" + text + "\" in:\n" + all.Substring(Math.Max(0, all.Length - 3000)));
+				}
+			}
+			Thread.Sleep(20);
+		}
+	}
+
+	public string Show()
+	{
+		Say("show");
+		Expect("---- screen ----");
+		return Expect("----------------");
+	}
+
+	public bool Exited(int seconds) => process.WaitForExit(seconds * 1000);
+
+	public void Dispose()
+	{
+		if (!process.HasExited)
+		{
+			process.Kill();
+		}
+	}
+}
