@@ -71,7 +71,10 @@ public static class Stage
 
 	public static void Open(string scene)
 	{
-		NetworkManager.CloseConnections();
+		if (Find<NetworkManager>() != null)
+		{
+			NetworkManager.CloseConnections();
+		}
 		Engine.Reset();
 		SceneManager.LoadSceneAsync(scene);
 		Frames(2);
