@@ -13,8 +13,7 @@ namespace UnityEngine
 	public class AudioSource : Behaviour
 	{
 		public float pitch = 1;
-		public AudioClip lastPlayed;
-		public void PlayOneShot(AudioClip clip) => lastPlayed = clip;
+		public void PlayOneShot(AudioClip clip) { }
 	}
 
 	public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
