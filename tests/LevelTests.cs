@@ -7,6 +7,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 
 // Jobs 8 and 10 to 16: the level, loaded as the host's Start loads it, the player driven through PlayerInput.
+[Collection("Game")]
 public class LevelTests : IDisposable
 {
 	PlayerController player;

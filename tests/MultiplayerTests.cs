@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Xunit;
 
 // Jobs 2 to 9: a host and a joiner, each a window of the example, against their own lobby stand-in.
+[Collection("Game")]
 public class MultiplayerTests : IDisposable
 {
 	readonly int lobbyPort = Stage.StartLobby();
@@ -54,7 +55,7 @@ public class MultiplayerTests : IDisposable
 		Assert.Contains("EntryPlayers: \"1/4\"", list);
 
 		other.Say("click Quit");
-		Assert.True(other.Exited(10));
+		other.ExpectExit();
 	}
 
 	[Fact]
@@ -130,7 +131,7 @@ public class MultiplayerTests : IDisposable
 		Assert.Matches(@"Avatar100\(Clone\): avatar at \(0\.00, 0\.00, -1\.[3-7]\d\), facing \(0\.00, 0\.00, 1\.00\), Vertical", joiner.Show());
 
 		host.Say("quit");
-		Assert.True(host.Exited(10));
+		host.ExpectExit();
 		joiner.Expect("[Loading screen] Leaving game");
 		joiner.Expect("[Engine] Loaded scene MainMenu_1");
 		Assert.Contains("Create: button", joiner.Show());

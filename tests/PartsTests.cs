@@ -9,6 +9,7 @@ using UnityEngine.UI;
 using Xunit;
 
 // Jobs 3, 17, 18 and 19 through the game's own classes on the stand-in engine.
+[Collection("Game")]
 public class PartsTests : IDisposable
 {
 	public void Dispose() => Stage.Open("MainMenu_1");

@@ -13,11 +13,22 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+// Every test class runs in this collection, which ends the lobby stand-ins that the tests started.
+[CollectionDefinition("Game")]
+public class GameCollection : ICollectionFixture<GameCollection.Lobbies>
+{
+	public class Lobbies : IDisposable
+	{
+		public void Dispose() => Stage.Lobbies.ForEach(p => p.Kill());
+	}
+}
+
 // Runs the game on the stand-in engine inside the test, with the example's scenes and a lobby stand-in
 // that the game reaches through http_proxy, as the README's start does.
 public static class Stage
 {
 	static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+	public static readonly List<Process> Lobbies = new List<Process>();
 	public static readonly int LobbyPort = StartLobby();
 
 	static Stage()
@@ -42,7 +53,7 @@ public static class Stage
 			UseShellExecute = false,
 			RedirectStandardOutput = true
 		});
-		AppDomain.CurrentDomain.ProcessExit += (sender, e) => process.Kill();
+		Lobbies.Add(process);
 		process.StandardOutput.ReadLine();
 		new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
 		return port;
@@ -173,13 +184,20 @@ public sealed class Window : IDisposable
 		return Expect("----------------");
 	}
 
-	public bool Exited(int seconds) => process.WaitForExit(seconds * 1000);
+	public void ExpectExit()
+	{
+		if (!process.WaitForExit(10000))
+		{
+			throw new Xunit.Sdk.XunitException("Still running after:\n" + output.ToString().Substring(Math.Max(0, output.Length - 3000)));
+		}
+	}
 
 	public void Dispose()
 	{
 		if (!process.HasExited)
 		{
 			process.Kill();
+			process.WaitForExit(5000);
 		}
 	}
 }
