@@ -138,7 +138,7 @@ public static class Program
 
 	static bool Input(string action, object value)
 	{
-		PlayerInput input = Engine.Objects(true).Select(g => g.GetComponent<PlayerInput>()).FirstOrDefault(p => p != null);
+		PlayerInput input = UnityEngine.Object.FindObjectOfType<PlayerInput>();
 		if (input == null)
 		{
 			Console.WriteLine("No player to take " + action);
@@ -154,7 +154,7 @@ public static class Program
 
 	static void WatchLoadingScreen()
 	{
-		LoadingScreen screen = Engine.Objects(true).Select(g => g.GetComponent<LoadingScreen>()).FirstOrDefault(s => s != null);
+		LoadingScreen screen = UnityEngine.Object.FindObjectOfType<LoadingScreen>();
 		string shown = screen != null && screen.transform.GetChild(0).gameObject.activeSelf ? LoadingText(screen) : null;
 		if (shown != loadingShown)
 		{

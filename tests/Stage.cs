@@ -78,7 +78,7 @@ public static class Stage
 		}
 	}
 
-	public static T Find<T>() where T : class => Engine.Objects(true).Select(g => g.GetComponent<T>()).FirstOrDefault(c => c != null);
+	public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
 	public static void Open(string scene)
 	{

@@ -26,11 +26,9 @@ namespace UnityEngine
 
 		public static void Destroy(Object o) => Engine.destroyQueue.Add(o);
 
-		public static void DontDestroyOnLoad(Object o)
-		{
-			GameObject go = o as GameObject ?? ((Component)o).gameObject;
-			go.transform.root.gameObject.scene = Engine.dontDestroyScene;
-		}
+		public static void DontDestroyOnLoad(Object o) => Root(o).transform.root.gameObject.scene = Engine.dontDestroyScene;
+
+		public static T FindObjectOfType<T>() where T : Object => Engine.Objects(true).Select(g => g.GetComponent<T>()).FirstOrDefault(c => c != null);
 
 		public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 		public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -223,7 +221,6 @@ namespace UnityEngine
 			}
 			if (newParent == null && !gameObject.destroyed)
 			{
-				gameObject.scene = gameObject.scene ?? Engine.activeScene;
 				Engine.roots.Add(gameObject);
 			}
 			parentTransform = newParent;
