@@ -42,6 +42,10 @@ public class Client
                 {
                     byte[] bytes = new byte[1024];
                     int nBytes = tcpSocket.Receive(bytes);
+                    if (nBytes == 0)
+                    {
+                        return; // the server closed the connection; its disconnection message closes ours
+                    }
                     NetworkManager.AddJob(delegate
                     {
                         ReadTCPMessage((byte[])bytes.Clone(), nBytes);

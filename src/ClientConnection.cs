@@ -43,6 +43,7 @@ public class ClientConnection {
             catch(Exception err) {
                 Debug.Log(err);
             }
+            NetworkManager.AddJob(() => { if(isConnected) server.HandleClientDisconnection((IPEndPoint)endPoint); }); //the connection ended without a disconnection message
         }));
         thread.Start();
     }

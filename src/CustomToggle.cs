@@ -37,6 +37,6 @@ public class CustomToggle : MonoBehaviour, IPointerClickHandler, IPointerEnterHa
 		isOn = !isOn;
 
 		targetText.text = isOn ? onText : offText;
-		targetGraphic.color = isOn ? onColor : offColor;
+		targetGraphic.color = isOn ? hoverOnColor : hoverOffColor; // the pointer is still over it
 	}
 }

@@ -130,11 +130,13 @@ public class Lobby : MonoBehaviour
 			if (uwr.downloadHandler.text == "0")
 			{
 				Debug.Log("[ERROR] 0 results.");
+				uwr.Dispose();
 				yield break;
 			}
 
 			action(uwr.downloadHandler.text);
 		}
+		uwr.Dispose();
 	}
 	IEnumerator GetDatabaseData(string selection, string table, string condition, Action<string> action)
 	{
@@ -155,11 +157,13 @@ public class Lobby : MonoBehaviour
 			if (uwr.downloadHandler.text == "0")
 			{
 				Debug.Log("[ERROR] 0 results.");
+				uwr.Dispose();
 				yield break;
 			}
 
 			action(uwr.downloadHandler.text);
 		}
+		uwr.Dispose();
 	}
 
 	private static string EscapeSql(string value)
@@ -213,11 +217,12 @@ public class Lobby : MonoBehaviour
 		UnityWebRequest myExtIPWWW = UnityWebRequest.Get("http://checkip.dyndns.org");
 		yield return myExtIPWWW.SendWebRequest();
 		string info = myExtIPWWW.downloadHandler.text;
+		myExtIPWWW.Dispose();
 
 		info = info.Substring(info.IndexOf(":") + 1);
-		info = info.Substring(0, info.IndexOf("<"));
+		info = info.Substring(0, Math.Max(info.IndexOf("<"), 0));
 
-		ipRef(IPAddress.Parse(info.Trim()));
+		ipRef(IPAddress.TryParse(info.Trim(), out IPAddress ip) ? ip : NetworkManager.GetLANIP()); // the LAN address when the page fails
 	}
 
 	public static IEnumerator IEDeleteRoom(bool refreshList)
@@ -264,6 +269,7 @@ public class Lobby : MonoBehaviour
 				gotSent(false);
 			}
 		}
+		uwr.Dispose();
 	}
 	public static IEnumerator IECreateRoom(string roomName, int port, Action<bool> onDone)
 	{

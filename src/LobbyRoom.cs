@@ -73,6 +73,7 @@ public class LobbyRoom : MonoBehaviour
 					NetworkManager.StartConnectionThreads(new IPEndPoint(NetworkManager.GetLANIP(), Server.PORT), other, new byte[] { }, (handler, message) =>
 					{
 						NetworkManager.Server.HandleClientConnection(handler, message, message.Length);
+						NetworkManager.CloseConnectionThreads();
 					});
 				}
 

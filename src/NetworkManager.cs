@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -20,7 +21,7 @@ public class NetworkManager : MonoBehaviour {
     Thread con_sendThread;
 
 
-    private Queue<Action> jobQueue = new Queue<Action>();
+    private ConcurrentQueue<Action> jobQueue = new ConcurrentQueue<Action>();
     public static bool IsServer { get { return Instance.server != null; } }
     public static Server Server { get { return Instance.server; } }
     public static Client Client { get { return Instance.client; } }
@@ -40,8 +41,8 @@ public class NetworkManager : MonoBehaviour {
 
     private void Update() {
         try {
-            while(jobQueue.Count > 0) {
-                jobQueue.Dequeue().Invoke();
+            while(jobQueue.TryDequeue(out Action job)) {
+                job.Invoke();
             }
         }
         catch(ObjectDisposedException err) {
@@ -73,11 +74,13 @@ public class NetworkManager : MonoBehaviour {
     }
 
     public static void StartConnectionThreads(IPEndPoint localEndPoint, IPEndPoint remoteEndPoint, Byte[] connectionMessage, Action<Socket, Byte[]> returnValues) {
+        if(Instance.con_listenThread != null) CloseConnectionThreads(); //end an attempt that is still running
         Instance.con_listenThread = new Thread(new ThreadStart(() => {
             Thread.CurrentThread.IsBackground = true;
 
+            Socket tcpSocket = new Socket(remoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             try {
-                Socket tcpSocket = new Socket(remoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                tcpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); //the send thread binds the same end point
                 Debug.Log("[ListenThread] Bind LocalEndPoint: " + localEndPoint);
                 tcpSocket.Bind(localEndPoint);
                 tcpSocket.Listen(10);
@@ -100,15 +103,19 @@ public class NetworkManager : MonoBehaviour {
             catch(Exception err) {
                 Debug.Log(err.ToString());
             }
+            finally {
+                tcpSocket.Close();
+            }
         }));
         Instance.con_listenThread.Start();
 
         Instance.con_sendThread = new Thread(new ThreadStart(() => {
             Thread.CurrentThread.IsBackground = true;
 
+            Socket tcpSocket = new Socket(remoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             try {
-                Socket tcpSocket = new Socket(remoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 if(!CompareIPs(remoteEndPoint.Address, GetLANIP())) {
+                    tcpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); //the listen thread binds the same end point
                     Debug.Log("[SendThread] tries to bind to " + localEndPoint);
                     tcpSocket.Bind(localEndPoint);
                 }
@@ -124,6 +131,7 @@ public class NetworkManager : MonoBehaviour {
             }
             catch(Exception err) {
                 Debug.Log(err.ToString());
+                if(!tcpSocket.Connected) tcpSocket.Close(); //one that connected may be handed on already
             }
         }));
         Instance.con_sendThread.Start();
@@ -150,8 +158,8 @@ public class NetworkManager : MonoBehaviour {
         // <html><head><title>Current IP Check</title></head><body>Current IP Address: 203.0.113.19</body></html>
         //
         s = s.Substring(s.IndexOf(":") + 1);
-        s = s.Substring(0, s.IndexOf("<"));
-        ipRef(IPAddress.Parse(s.Trim()));
+        s = s.Substring(0, Math.Max(s.IndexOf("<"), 0));
+        ipRef(IPAddress.TryParse(s.Trim(), out IPAddress ip) ? ip : GetLANIP()); //the LAN address when the page fails
     }
 
     public static IPAddress GetLANIP() {

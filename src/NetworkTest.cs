@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -27,7 +28,7 @@ public class NetworkTest : MonoBehaviour
 
     private bool isConnected;
 
-    private Queue<Action> JobQueue = new Queue<Action>();
+    private ConcurrentQueue<Action> JobQueue = new ConcurrentQueue<Action>();
 
     private UdpClient udpSocket;
 
@@ -46,9 +47,9 @@ public class NetworkTest : MonoBehaviour
 
     private void Update()
     {
-        while (JobQueue.Count > 0)
+        while (JobQueue.TryDequeue(out Action job))
         {
-            JobQueue.Dequeue()();
+            job();
         }
     }
 
@@ -133,6 +134,7 @@ public class NetworkTest : MonoBehaviour
                     socket.Receive(array);
                     ReadMessage(array);
                     Debug.Log("[TCP] Message from: " + socket.RemoteEndPoint);
+                    socket.Close();
                 }
             }
             catch (Exception ex)
@@ -167,6 +169,10 @@ public class NetworkTest : MonoBehaviour
         {
             udpSocket.Close();
         }
+        if (tcpSocket != null)
+        {
+            tcpSocket.Close();
+        }
         if (tcpListenThread != null)
         {
             tcpListenThread.Abort();
@@ -188,7 +194,7 @@ public class NetworkTest : MonoBehaviour
         networkWriter.Write(messageInput.text);
         messageInput.text = "";
         byte[] array = networkWriter.AsArray();
-        if (array.Length > 1)
+        if (array.Length > 4) // more than the length of an empty text
         {
             (tcpClient = new TcpClient(ipInput.text, int.Parse(portInput.text))).GetStream().Write(array, 0, array.Length);
             (udpSocket ?? new UdpClient()).Send(array, array.Length, new IPEndPoint(IPAddress.Parse(ipInput.text), int.Parse(portInput.text)));

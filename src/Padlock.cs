@@ -43,7 +43,7 @@ public class Padlock : MonoBehaviour {
 
     public void Rotate(float input) {
         if(input == 0) return;
-        int dIn = (int)Mathf.Clamp(input, -1, 1);
+        int dIn = input > 0 ? 1 : -1;
 
         currentValue += input;
         if(Mathf.Abs(currentValue) > step) {
@@ -81,7 +81,7 @@ public class Padlock : MonoBehaviour {
             if(step == dir)
                 distance = Mathf.Abs(currentStep - combination[nSolved]);
             else
-                distance = Mathf.Abs((currentStep + (step * maxValue)) - combination[nSolved]);
+                distance = Mathf.Abs((currentStep + (step * (maxValue + 1))) - combination[nSolved]);
 
             if(!didUnlock)
                 PlayClickSound();

@@ -24,6 +24,7 @@ public class Server {
 
     public Server(int serverPort, NetworkManager networkManager) {
         this.networkManager = networkManager;
+        PORT = serverPort;
     }
 
     public void StartGame() {
@@ -114,6 +115,7 @@ public class Server {
                     Debug.Log("[Undefined message]");
                     break;
                 case MessageType.PositionRotationUpdate:
+                    if(!Clients.ContainsKey(sender)) return; //not from a joined player
                     reader.ReadInt32();
                     reader.ReadDatagram_Movement(Clients[sender].player.networkPlayerController);
 
@@ -149,7 +151,7 @@ public class Server {
         Debug.Log("Sent connection confirmation");
     }
 
-    private void HandleClientDisconnection(IPEndPoint sender) {
+    public void HandleClientDisconnection(IPEndPoint sender) {
         int playerId = Clients[sender].player.id;
         Clients[sender].Close();
 

@@ -134,7 +134,8 @@ public class LevelTests : IDisposable
 
 		Assert.Contains("Unlock step: 1/3", Look(10, 3));
 		Assert.Contains("Reset lock", Look(10));
-		Assert.DoesNotContain("Unlock step", Look(10, 8));
+		Assert.DoesNotContain("Reset lock", Look(0.5f, 11));
+		Assert.DoesNotContain("Unlock step", Look(10, 7));
 		Assert.Contains("Unlock step: 1/3", Look(10));
 		Assert.Contains("Unlock step: 2/3", Look(-10, 6));
 		string last = Look(10, 5);

@@ -35,6 +35,12 @@ public class MultiplayerTests : IDisposable
 	[Fact]
 	public void CreatedRoomIsListedAndPolled()
 	{
+		var offline = new Window(Stage.FreePort());
+		windows.Add(offline);
+		offline.Say("type RoomName Gamma", "click Create");
+		Assert.DoesNotContain("Exception", offline.Expect("Couldn't create lobby"));
+		offline.Expect("[Loading screen hidden]");
+
 		Window host = Open(), other = Open();
 		Assert.DoesNotContain("EntryName", other.Show());
 		host.Say("click Create");
@@ -59,7 +65,7 @@ public class MultiplayerTests : IDisposable
 	}
 
 	[Fact]
-	public void JoinerJoinsThenLeaves()
+	public void JoinerJoinsLeavesRejoinsAndDropsOut()
 	{
 		(Window host, Window joiner) = JoinedRoom();
 		Assert.Contains("PlayerName: \"Joe\"", host.Show());
@@ -73,6 +79,16 @@ public class MultiplayerTests : IDisposable
 		host.Expect("[Client Disconnected]");
 		Assert.DoesNotContain("Joe", host.Show());
 		Assert.DoesNotContain("RoomTitle", joiner.Show());
+
+		joiner.Say("click Refresh", "wait 1", "click Join");
+		host.Expect("Sent connection confirmation");
+		joiner.Expect("Player Connected: Hosty");
+		host.Expect("RESULT:", 8);
+		Assert.DoesNotContain("NEW PLAYER", host.Expect("RESULT:", 8));
+
+		joiner.Dispose();
+		host.Say("wait 1");
+		Assert.DoesNotContain("Joe", host.Show());
 	}
 
 	[Fact]
@@ -103,7 +119,7 @@ public class MultiplayerTests : IDisposable
 		(Window host, Window joiner) = JoinedRoom();
 		host.Say("click Leave");
 		host.Expect("[Deleted Lobby]");
-		joiner.Expect("[MSG] Disconnection");
+		Assert.DoesNotContain("Length: 0", joiner.Expect("[MSG] Disconnection"));
 		joiner.Expect("[Deleted player entry]");
 		Assert.DoesNotContain("RoomTitle", joiner.Show());
 		Assert.DoesNotContain("RoomTitle", host.Show());

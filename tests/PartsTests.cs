@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// Jobs 3, 17, 18 and 19 through the game's own classes on the stand-in engine.
+// Jobs 3, 5 (a peer outside the LAN), 17, 18 and 19 through the game's own classes on the stand-in engine.
 [Collection("Game")]
 public class PartsTests : IDisposable
 {
@@ -55,7 +55,7 @@ public class PartsTests : IDisposable
 		Assert.Equal(toggle.hoverOffColor, image.color);
 		((IPointerClickHandler)toggle).OnPointerClick(new PointerEventData());
 		Assert.Equal("On", toggle.targetText.text);
-		Assert.Equal(toggle.onColor, image.color);
+		Assert.Equal(toggle.hoverOnColor, image.color);
 		toggle.OnPointerEnter(new PointerEventData());
 		Assert.Equal(toggle.hoverOnColor, image.color);
 		toggle.OnPointerExit(new PointerEventData());
@@ -71,10 +71,7 @@ public class PartsTests : IDisposable
 		Assert.Contains("Player Connected: ServerPlayerName", log);
 
 		NetworkTest test = Stage.Find<NetworkTest>();
-		var free = new TcpListener(IPAddress.Loopback, 0);
-		free.Start();
-		test.portInput.text = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
-		free.Stop();
+		test.portInput.text = Stage.FreePort().ToString();
 		test.ipInput.text = NetworkManager.GetLANIP().ToString();
 		test.StartListening();
 		System.Threading.Thread.Sleep(300);
@@ -82,6 +79,26 @@ public class PartsTests : IDisposable
 		test.SendMessage();
 		Stage.Until(() => test.messageBoard.text == "[] hello there\n[] hello there\n");
 		Application.Quit();
+	}
+
+	[Fact]
+	public void ConnectionThreadsReachAPeerOutsideTheLanFromTheListenedEndPoint()
+	{
+		Stage.OpenMainMenu();
+		var peer = new TcpListener(IPAddress.Loopback, 0);
+		peer.Start();
+		byte[] answer = null;
+		NetworkManager.StartConnectionThreads(new IPEndPoint(NetworkManager.GetLANIP(), Stage.FreePort()), (IPEndPoint)peer.LocalEndpoint, new byte[] { 1 }, (socket, message) => answer = message);
+		Stage.Until(peer.Pending);
+		using (Socket joiner = peer.AcceptSocket())
+		{
+			joiner.Receive(new byte[1]);
+			joiner.Send(new byte[] { 2 });
+			Stage.Until(() => answer != null);
+		}
+		Assert.Equal(new byte[] { 2 }, answer);
+		NetworkManager.CloseConnectionThreads();
+		peer.Stop();
 	}
 
 	[Fact]

@@ -44,10 +44,7 @@ public static class Stage
 		{
 			root = Path.GetDirectoryName(root);
 		}
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		int port = FreePort();
 		var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(root, "stubs", "LobbyServer", "bin", Configuration, "net10.0", "LobbyServer.dll")}\" {port}")
 		{
 			UseShellExecute = false,
@@ -56,6 +53,15 @@ public static class Stage
 		Lobbies.Add(process);
 		process.StandardOutput.ReadLine();
 		new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+		return port;
+	}
+
+	public static int FreePort()
+	{
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
 		return port;
 	}
 

@@ -32,7 +32,7 @@ namespace UnityEngine.Networking
 		public override bool isDone => task.IsCompleted;
 	}
 
-	public class UnityWebRequest
+	public class UnityWebRequest : IDisposable
 	{
 		static readonly HttpClient client = new HttpClient();
 		string url;
@@ -54,6 +54,8 @@ namespace UnityEngine.Networking
 			}
 			return new UnityWebRequest { url = uri, content = form };
 		}
+
+		public void Dispose() => content?.Dispose();
 
 		public UnityWebRequestAsyncOperation SendWebRequest() => new UnityWebRequestAsyncOperation { task = Send() };
 
