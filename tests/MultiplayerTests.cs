@@ -11,9 +11,9 @@ public class MultiplayerTests : IDisposable
 	readonly int lobbyPort = Stage.StartLobby();
 	readonly List<Window> windows = new List<Window>();
 
-	Window Open()
+	Window Open(int? lobby = null)
 	{
-		var window = new Window(lobbyPort);
+		var window = new Window(lobby ?? lobbyPort);
 		windows.Add(window);
 		return window;
 	}
@@ -35,8 +35,7 @@ public class MultiplayerTests : IDisposable
 	[Fact]
 	public void CreatedRoomIsListedAndPolled()
 	{
-		var offline = new Window(Stage.FreePort());
-		windows.Add(offline);
+		Window offline = Open(Stage.FreePort());
 		offline.Say("type RoomName Gamma", "click Create");
 		Assert.DoesNotContain("Exception", offline.Expect("Couldn't create lobby"));
 		offline.Expect("[Loading screen hidden]");
