@@ -172,19 +172,19 @@ public class Client
 
     private void HandleConnectionMessage(ref NetworkReader reader)
     {
-        int num = reader.ReadInt32();
-        int num2 = reader.ReadInt32();
-        if (num == 1)
+        int connectionType = reader.ReadInt32();
+        int id = reader.ReadInt32();
+        if (connectionType == 1)
         {
-            string text = reader.ReadString();
-            Debug.Log("[CLIENT] Player Connected: " + text);
-            AddPlayer(num2, text);
+            string playerName = reader.ReadString();
+            Debug.Log("[CLIENT] Player Connected: " + playerName);
+            AddPlayer(id, playerName);
             return;
         }
         Debug.Log("[CLIENT] Server confirmed connection");
-        NetworkManager.MyID = num2;
+        NetworkManager.MyID = id;
         NetworkManager.MyIP.Port = reader.ReadInt32();
-        Debug.Log("My ID is: " + num2 + " and my port is: " + NetworkManager.MyIP.Port);
+        Debug.Log("My ID is: " + id + " and my port is: " + NetworkManager.MyIP.Port);
     }
 
     private void ConnectToServer(Connection connection)

@@ -45,29 +45,29 @@ public class GameManager : MonoBehaviour
         {
             NetworkManager.Server.StartUDPListenThread();
             Debug.Log("SPAWNING THIS MANY PLAYERS: " + NetworkManager.Server.Clients.Count);
-            foreach (ClientConnection value in NetworkManager.Server.Clients.Values)
+            foreach (ClientConnection client in NetworkManager.Server.Clients.Values)
             {
-                SpawnNetworkPlayer(value.player);
+                SpawnNetworkPlayer(client.player);
             }
             return;
         }
         NetworkManager.Client.StartUDPListenThread();
-        foreach (Player value2 in NetworkManager.Client.Players.Values)
+        foreach (Player player in NetworkManager.Client.Players.Values)
         {
-            SpawnNetworkPlayer(value2);
+            SpawnNetworkPlayer(player);
         }
     }
 
     private void SpawnPlayer()
     {
-        int num = NetworkManager.MyID - 100;
-        UnityEngine.Object.Instantiate(playerControllerPrefab, spawnPoints[num].transform.position, spawnPoints[num].transform.rotation).GetComponent<PlayerController>();
+        int spawnIndex = NetworkManager.MyID - 100;
+        UnityEngine.Object.Instantiate(playerControllerPrefab, spawnPoints[spawnIndex].transform.position, spawnPoints[spawnIndex].transform.rotation).GetComponent<PlayerController>();
     }
 
     private void SpawnNetworkPlayer(Player player)
     {
-        int num = player.id - 100;
-        NetworkPlayerController networkPlayerController = UnityEngine.Object.Instantiate(networkPlayerPrefabs[num], spawnPoints[num].transform.position, spawnPoints[num].transform.rotation).GetComponent<NetworkPlayerController>();
+        int spawnIndex = player.id - 100;
+        NetworkPlayerController networkPlayerController = UnityEngine.Object.Instantiate(networkPlayerPrefabs[spawnIndex], spawnPoints[spawnIndex].transform.position, spawnPoints[spawnIndex].transform.rotation).GetComponent<NetworkPlayerController>();
         player.SetNetworkPlayer(networkPlayerController);
     }
 

@@ -32,20 +32,20 @@ public class NetworkPlayerController : NetworkObject
 
     private void Update()
     {
-        float num = Time.deltaTime * followSpeed * Mathf.Clamp(Vector3.Distance(base.transform.position, targetPosition), 1f, float.PositiveInfinity);
-        base.transform.position = Vector3.MoveTowards(base.transform.position, targetPosition, num);
-        float num2 = Time.deltaTime * rotationSpeed * Mathf.Clamp(Quaternion.Angle(base.transform.rotation, targetRotation), 1f, 180f);
+        float followStep = Time.deltaTime * followSpeed * Mathf.Clamp(Vector3.Distance(base.transform.position, targetPosition), 1f, float.PositiveInfinity);
+        base.transform.position = Vector3.MoveTowards(base.transform.position, targetPosition, followStep);
+        float rotationStep = Time.deltaTime * rotationSpeed * Mathf.Clamp(Quaternion.Angle(base.transform.rotation, targetRotation), 1f, 180f);
         if (targetDirection != Vector3.zero)
         {
-            lookAt = Vector3.MoveTowards(lookAt, headBone.position + targetDirection, num2 / 2f);
+            lookAt = Vector3.MoveTowards(lookAt, headBone.position + targetDirection, rotationStep / 2f);
             ikHandler.SetLookAt(lookAt);
         }
-        base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, targetRotation, num2);
+        base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, targetRotation, rotationStep);
         velocity = base.transform.position - lastPos;
         lastPos = base.transform.position;
-        float num3 = velocity.magnitude * 0.5f * 1000f;
-        animator.SetFloat("Vertical", Vector3.Dot(velocity, base.transform.forward) * num3, 0.05f, Time.deltaTime);
-        animator.SetFloat("Horizontal", Vector3.Dot(velocity, base.transform.right) * num3, 0.05f, Time.deltaTime);
+        float animationSpeed = velocity.magnitude * 0.5f * 1000f;
+        animator.SetFloat("Vertical", Vector3.Dot(velocity, base.transform.forward) * animationSpeed, 0.05f, Time.deltaTime);
+        animator.SetFloat("Horizontal", Vector3.Dot(velocity, base.transform.right) * animationSpeed, 0.05f, Time.deltaTime);
     }
 
     public void SetPositionRotation(Vector3 position, Vector3 lookRotation)

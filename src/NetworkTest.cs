@@ -62,31 +62,31 @@ public class NetworkTest : MonoBehaviour
             {
                 case 0:
                     {
-                        int num2 = networkReader.ReadInt32();
-                        if (num2 == 100)
+                        int id = networkReader.ReadInt32();
+                        if (id == 100)
                         {
                             Debug.Log("Server disconnected");
                         }
                         else
                         {
-                            Debug.Log("Remove player: " + num2);
+                            Debug.Log("Remove player: " + id);
                         }
                         break;
                     }
                 case 1:
                     {
                         Debug.Log("[MSG] Connection");
-                        int num = networkReader.ReadInt32();
-                        int num2 = networkReader.ReadInt32();
-                        if (num == 1)
+                        int connectionType = networkReader.ReadInt32();
+                        int id = networkReader.ReadInt32();
+                        if (connectionType == 1)
                         {
-                            string str = networkReader.ReadString();
-                            Debug.Log("[CLIENT] Player Connected: " + str);
+                            string playerName = networkReader.ReadString();
+                            Debug.Log("[CLIENT] Player Connected: " + playerName);
                         }
                         else
                         {
                             Debug.Log("[CLIENT] Server confirmed connection");
-                            Debug.Log("My ID is: " + num2);
+                            Debug.Log("My ID is: " + id);
                         }
                         break;
                     }
@@ -114,14 +114,14 @@ public class NetworkTest : MonoBehaviour
     {
         tcpListenThread = new Thread((ThreadStart)delegate
         {
-            IPAddress iPAddress = NetworkManager.GetLANIP();
-            IPEndPoint localEP = new IPEndPoint(iPAddress, int.Parse(portInput.text));
+            IPAddress lanIP = NetworkManager.GetLANIP();
+            IPEndPoint localEP = new IPEndPoint(lanIP, int.Parse(portInput.text));
             isConnected = true;
             Thread.CurrentThread.IsBackground = true;
             Debug.Log("My (server) IP: " + localEP);
             try
             {
-                tcpSocket = new Socket(iPAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                tcpSocket = new Socket(lanIP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 tcpSocket.Bind(localEP);
                 tcpSocket.Listen(10);
                 isConnected = true;
@@ -130,9 +130,9 @@ public class NetworkTest : MonoBehaviour
                     Debug.Log("[TCP] Waiting for a new connection...");
                     Socket socket = tcpSocket.Accept();
                     Debug.Log("[TCP] Accepted");
-                    byte[] array = new byte[1024];
-                    socket.Receive(array);
-                    ReadMessage(array);
+                    byte[] buffer = new byte[1024];
+                    socket.Receive(buffer);
+                    ReadMessage(buffer);
                     Debug.Log("[TCP] Message from: " + socket.RemoteEndPoint);
                     socket.Close();
                 }
@@ -193,11 +193,11 @@ public class NetworkTest : MonoBehaviour
         NetworkWriter networkWriter = new NetworkWriter();
         networkWriter.Write(messageInput.text);
         messageInput.text = "";
-        byte[] array = networkWriter.AsArray();
-        if (array.Length > 4) // more than the length of an empty text
+        byte[] message = networkWriter.AsArray();
+        if (message.Length > 4) // more than the length of an empty text
         {
-            (tcpClient = new TcpClient(ipInput.text, int.Parse(portInput.text))).GetStream().Write(array, 0, array.Length);
-            (udpSocket ?? new UdpClient()).Send(array, array.Length, new IPEndPoint(IPAddress.Parse(ipInput.text), int.Parse(portInput.text)));
+            (tcpClient = new TcpClient(ipInput.text, int.Parse(portInput.text))).GetStream().Write(message, 0, message.Length);
+            (udpSocket ?? new UdpClient()).Send(message, message.Length, new IPEndPoint(IPAddress.Parse(ipInput.text), int.Parse(portInput.text)));
         }
     }
 
@@ -205,12 +205,12 @@ public class NetworkTest : MonoBehaviour
     {
         UnityWebRequest myExtIPWWW = UnityWebRequest.Get("http://checkip.dyndns.org");
         yield return myExtIPWWW.SendWebRequest();
-        string text = myExtIPWWW.downloadHandler.text;
-        Debug.Log(text);
-        text = text.Substring(text.IndexOf(":") + 1);
-        text = text.Substring(0, text.IndexOf("<"));
-        Debug.Log(text);
-        Debug.Log(IPAddress.Parse(text.Trim()));
+        string info = myExtIPWWW.downloadHandler.text;
+        Debug.Log(info);
+        info = info.Substring(info.IndexOf(":") + 1);
+        info = info.Substring(0, info.IndexOf("<"));
+        Debug.Log(info);
+        Debug.Log(IPAddress.Parse(info.Trim()));
     }
 
     private void AddJob(Action job)

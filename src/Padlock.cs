@@ -77,11 +77,11 @@ public class Padlock : MonoBehaviour {
             if(nSolved >= combination.Length) return;
 
             //find distance
-            int step = currentStep > combination[nSolved] ? -1 : 1;
-            if(step == dir)
+            int targetDir = currentStep > combination[nSolved] ? -1 : 1;
+            if(targetDir == dir)
                 distance = Mathf.Abs(currentStep - combination[nSolved]);
             else
-                distance = Mathf.Abs((currentStep + (step * (maxValue + 1))) - combination[nSolved]);
+                distance = Mathf.Abs((currentStep + (targetDir * (maxValue + 1))) - combination[nSolved]);
 
             if(!didUnlock)
                 PlayClickSound();

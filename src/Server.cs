@@ -161,18 +161,18 @@ public class Server {
     }
 
     private int GetFreeID() {
-        int iD = 101;
+        int id = 101;
         bool takenID;
         do {
             takenID = false;
             foreach(IPEndPoint end in Clients.Keys) {
-                if(Clients.ContainsKey(end) && Clients[end].player.id == iD) {
+                if(Clients.ContainsKey(end) && Clients[end].player.id == id) {
                     takenID = true;
                     break;
                 }
             }
-            if(!takenID) return iD;
-            iD++;
+            if(!takenID) return id;
+            id++;
         } while(true);
     }
 
