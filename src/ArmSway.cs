@@ -49,13 +49,13 @@ public class ArmSway : MonoBehaviour
 
     private void PositionUpdate()
     {
-        Vector3 targetPosition = new Vector3(Mathf.Clamp(-cameraInput.x, 0f - pos_MaxAmount, pos_MaxAmount), Mathf.Clamp(-cameraInput.y, 0f - pos_MaxAmount, pos_MaxAmount)) * pos_Amount;
+        Vector3 targetPosition = new Vector3(Mathf.Clamp(-cameraInput.x, -pos_MaxAmount, pos_MaxAmount), Mathf.Clamp(-cameraInput.y, -pos_MaxAmount, pos_MaxAmount)) * pos_Amount;
         transform.localPosition = Vector3.Lerp(transform.localPosition, targetPosition + initialPosition, Time.deltaTime * pos_SmoothAmount);
     }
 
     private void RotationUpdate()
     {
-        Quaternion targetRotation = Quaternion.Euler(new Vector3(Mathf.Clamp(cameraInput.y, 0f - rot_MaxAmount, rot_MaxAmount), Mathf.Clamp(-cameraInput.x, 0f - rot_MaxAmount, rot_MaxAmount)) * rot_Amount);
+        Quaternion targetRotation = Quaternion.Euler(new Vector3(Mathf.Clamp(cameraInput.y, -rot_MaxAmount, rot_MaxAmount), Mathf.Clamp(-cameraInput.x, -rot_MaxAmount, rot_MaxAmount)) * rot_Amount);
         transform.localRotation = Quaternion.Lerp(transform.localRotation, targetRotation * initialRotation, Time.deltaTime * rot_SmoothAmount);
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 public class GameManager : MonoBehaviour
@@ -30,7 +29,7 @@ public class GameManager : MonoBehaviour
         }
         else
         {
-            UnityEngine.Object.Destroy(base.gameObject);
+            Destroy(gameObject);
         }
     }
 
@@ -61,19 +60,19 @@ public class GameManager : MonoBehaviour
     private void SpawnPlayer()
     {
         int spawnIndex = NetworkManager.MyID - 100;
-        UnityEngine.Object.Instantiate(playerControllerPrefab, spawnPoints[spawnIndex].transform.position, spawnPoints[spawnIndex].transform.rotation).GetComponent<PlayerController>();
+        Instantiate(playerControllerPrefab, spawnPoints[spawnIndex].transform.position, spawnPoints[spawnIndex].transform.rotation).GetComponent<PlayerController>();
     }
 
     private void SpawnNetworkPlayer(Player player)
     {
         int spawnIndex = player.id - 100;
-        NetworkPlayerController networkPlayerController = UnityEngine.Object.Instantiate(networkPlayerPrefabs[spawnIndex], spawnPoints[spawnIndex].transform.position, spawnPoints[spawnIndex].transform.rotation).GetComponent<NetworkPlayerController>();
+        NetworkPlayerController networkPlayerController = Instantiate(networkPlayerPrefabs[spawnIndex], spawnPoints[spawnIndex].transform.position, spawnPoints[spawnIndex].transform.rotation).GetComponent<NetworkPlayerController>();
         player.SetNetworkPlayer(networkPlayerController);
     }
 
     public static void ToggleCursor(bool unlocked)
     {
-        Cursor.lockState = (unlocked ? CursorLockMode.None : CursorLockMode.Locked);
+        Cursor.lockState = unlocked ? CursorLockMode.None : CursorLockMode.Locked;
         Cursor.visible = unlocked;
     }
 }

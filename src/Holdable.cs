@@ -13,8 +13,8 @@ public class Holdable : MonoBehaviour
     public void PickUp()
     {
         PlayerController.PickUp(this);
-        base.transform.localPosition = Vector3.zero;
-        base.transform.localRotation = Quaternion.identity;
+        transform.localPosition = Vector3.zero;
+        transform.localRotation = Quaternion.identity;
         rb.isKinematic = true;
         GetComponent<Interactable>().SetInteractable(isInteractable: false);
     }
@@ -22,8 +22,8 @@ public class Holdable : MonoBehaviour
     public void Drop(Vector3 dropPos)
     {
         StartCoroutine(InteractionCooldown(0.2f));
-        base.transform.parent = null;
-        base.transform.position = dropPos;
+        transform.parent = null;
+        transform.position = dropPos;
         rb.isKinematic = false;
     }
 

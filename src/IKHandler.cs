@@ -9,7 +9,7 @@ public class IKHandler : MonoBehaviour
 
     private void Start()
     {
-        lookAt = base.transform.position + base.transform.up + base.transform.forward;
+        lookAt = transform.position + transform.up + transform.forward;
     }
 
     public void SetLookAt(Vector3 position)

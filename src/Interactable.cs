@@ -34,7 +34,7 @@ public class Interactable : MonoBehaviour
 
     public void Highlight(bool isActive, bool canInteract)
     {
-        if (!(_renderer == null))
+        if (_renderer != null)
         {
             Material[] materials = _renderer.materials;
             foreach (Material material in materials)

@@ -144,11 +144,10 @@ public class NetworkManager : MonoBehaviour {
 
     public static int GetCustomPort() {
         string[] ipString = GetLANIP().ToString().Split('.');
-        int i = int.Parse(ipString[ipString.Length - 1]) + 50000;
-        return i;
+        return int.Parse(ipString[ipString.Length - 1]) + 50000;
     }
 
-    public static System.Collections.IEnumerator IEGetPublicIP(Action<IPAddress> ipRef) {
+    public static IEnumerator IEGetPublicIP(Action<IPAddress> ipRef) {
         UnityWebRequest myExtIPWWW = UnityWebRequest.Get("http://checkip.dyndns.org");
 
         yield return myExtIPWWW.SendWebRequest();

@@ -6,6 +6,6 @@ public class NetworkObject : MonoBehaviour
 
     public void SetPosition(Vector3 position)
     {
-        base.transform.position = position;
+        transform.position = position;
     }
 }

@@ -32,26 +32,26 @@ public class NetworkPlayerController : NetworkObject
 
     private void Update()
     {
-        float followStep = Time.deltaTime * followSpeed * Mathf.Clamp(Vector3.Distance(base.transform.position, targetPosition), 1f, float.PositiveInfinity);
-        base.transform.position = Vector3.MoveTowards(base.transform.position, targetPosition, followStep);
-        float rotationStep = Time.deltaTime * rotationSpeed * Mathf.Clamp(Quaternion.Angle(base.transform.rotation, targetRotation), 1f, 180f);
+        float followStep = Time.deltaTime * followSpeed * Mathf.Clamp(Vector3.Distance(transform.position, targetPosition), 1f, float.PositiveInfinity);
+        transform.position = Vector3.MoveTowards(transform.position, targetPosition, followStep);
+        float rotationStep = Time.deltaTime * rotationSpeed * Mathf.Clamp(Quaternion.Angle(transform.rotation, targetRotation), 1f, 180f);
         if (targetDirection != Vector3.zero)
         {
             lookAt = Vector3.MoveTowards(lookAt, headBone.position + targetDirection, rotationStep / 2f);
             ikHandler.SetLookAt(lookAt);
         }
-        base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, targetRotation, rotationStep);
-        velocity = base.transform.position - lastPos;
-        lastPos = base.transform.position;
+        transform.rotation = Quaternion.RotateTowards(transform.rotation, targetRotation, rotationStep);
+        velocity = transform.position - lastPos;
+        lastPos = transform.position;
         float animationSpeed = velocity.magnitude * 0.5f * 1000f;
-        animator.SetFloat("Vertical", Vector3.Dot(velocity, base.transform.forward) * animationSpeed, 0.05f, Time.deltaTime);
-        animator.SetFloat("Horizontal", Vector3.Dot(velocity, base.transform.right) * animationSpeed, 0.05f, Time.deltaTime);
+        animator.SetFloat("Vertical", Vector3.Dot(velocity, transform.forward) * animationSpeed, 0.05f, Time.deltaTime);
+        animator.SetFloat("Horizontal", Vector3.Dot(velocity, transform.right) * animationSpeed, 0.05f, Time.deltaTime);
     }
 
     public void SetPositionRotation(Vector3 position, Vector3 lookRotation)
     {
         targetPosition = position;
-        if (lookRotation != targetDirection && !(lookRotation == Vector3.zero))
+        if (lookRotation != targetDirection && lookRotation != Vector3.zero)
         {
             targetDirection = lookRotation;
             targetRotation = Quaternion.Euler(new Vector3(0f, Quaternion.LookRotation(lookRotation).eulerAngles.y, 0f));
@@ -66,6 +66,6 @@ public class NetworkPlayerController : NetworkObject
 
     public void Destroy()
     {
-        Object.Destroy(base.gameObject);
+        Object.Destroy(gameObject);
     }
 }
