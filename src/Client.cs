@@ -102,7 +102,7 @@ public class Client
         {
             switch (networkReader.ReadInt32())
             {
-                case 0:
+                case (int)MessageType.ServerDisconnection:
                     Debug.Log("[MSG] Disconnection");
                     int id = networkReader.ReadInt32();
                     if (id == 100)
@@ -122,11 +122,11 @@ public class Client
                         RemovePlayer(id);
                     }
                     break;
-                case 1:
+                case (int)MessageType.ServerConnection:
                     Debug.Log("[MSG] Connection");
                     HandleConnectionMessage(ref networkReader);
                     break;
-                case 2:
+                case (int)GameMessages.GameStart:
                     StartGame();
                     break;
             }
@@ -143,7 +143,7 @@ public class Client
                 case 0:
                     Debug.Log("[MSG] UNDEFINED");
                     break;
-                case 1:
+                case (int)MessageType.PositionRotationUpdate:
                     {
                         int key = networkReader.ReadInt32();
                         if (key != NetworkManager.MyID)
@@ -174,7 +174,7 @@ public class Client
     {
         int connectionType = reader.ReadInt32();
         int id = reader.ReadInt32();
-        if (connectionType == 1)
+        if (connectionType == (int)ServerConnetionType.Connection)
         {
             string playerName = reader.ReadString();
             Debug.Log("[CLIENT] Player Connected: " + playerName);

@@ -60,7 +60,7 @@ public class NetworkTest : MonoBehaviour
         {
             switch (networkReader.ReadInt32())
             {
-                case 0:
+                case (int)MessageType.ServerDisconnection:
                     {
                         int id = networkReader.ReadInt32();
                         if (id == 100)
@@ -73,12 +73,12 @@ public class NetworkTest : MonoBehaviour
                         }
                         break;
                     }
-                case 1:
+                case (int)MessageType.ServerConnection:
                     {
                         Debug.Log("[MSG] Connection");
                         int connectionType = networkReader.ReadInt32();
                         int id = networkReader.ReadInt32();
-                        if (connectionType == 1)
+                        if (connectionType == (int)ServerConnetionType.Connection)
                         {
                             string playerName = networkReader.ReadString();
                             Debug.Log("[CLIENT] Player Connected: " + playerName);
@@ -90,7 +90,7 @@ public class NetworkTest : MonoBehaviour
                         }
                         break;
                     }
-                case 2:
+                case (int)GameMessages.GameStart:
                     LoadingScreen.Show();
                     break;
             }
