@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Jobs 8 and 10 to 16: the level, loaded as the host's Start loads it, the player driven through PlayerInput.
+// The level, loaded as the host's Start loads it, the player driven through PlayerInput.
 [Collection("Game")]
 public class LevelTests : IDisposable
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xunit;
 
-// Jobs 2 to 9: a host and a joiner, each a window of the example, against their own lobby stand-in.
+// A host and a joiner, each a window of the example, against their own lobby stand-in.
 [Collection("Game")]
 public class MultiplayerTests : IDisposable
 {

@@ -8,7 +8,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// Jobs 3, 5 (a peer outside the LAN), 17, 18 and 19 through the game's own classes on the stand-in engine.
+// The lobby's coroutines, the toggle, the NetworkTest scene, a peer outside the LAN and the wire format,
+// through the game's own classes on the stand-in engine.
 [Collection("Game")]
 public class PartsTests : IDisposable
 {
